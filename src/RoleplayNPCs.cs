@@ -1,6 +1,6 @@
 using BepInEx; using BepInEx.Bootstrap; using HarmonyLib; using Newtonsoft.Json; using Newtonsoft.Json.Linq;
 using System; using System.Collections.Generic; using System.IO; using System.Linq; using System.Reflection; using System.Security.Cryptography;
-using System.Text; using System.Text.RegularExpressions; using LandeRen.Core; using LandeRenTranslationLoader; namespace LandeRen.RoleplayNPCsAdapter {
+using System.Text; using System.Text.RegularExpressions; using LandeRen.Core; using LandeRen.TranslationLoader; namespace LandeRen.RoleplayNPCsAdapter {
 public static class Compatibility {
  public static void Verify(Assembly roleplay){try{
   Require(roleplay,"RoleplayNPCs.NpcDialogue","Localize",typeof(string),typeof(string));
