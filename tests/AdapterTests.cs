@@ -1,6 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
 using LandeRen.Core;
+using RoleplayNPCs;
 using Xunit;
 
 // Harmony patches and the adapter's static fields are process-wide.
@@ -10,14 +15,72 @@ namespace LandeRen.RoleplayNPCsAdapter.Tests
 {
     public class AdapterTests
     {
+        private static readonly string Sample = Path.Combine(AppContext.BaseDirectory, "hungarian.json");
+        private static readonly Assembly Roleplay = typeof(RoleplayNPCsPlugin).Assembly;
+
+        // Past the pinned hash, Adapter.Load builds its bridge from the package's translations like this.
+        private static TranslationBridge Bridge()
+        {
+            return new TranslationBridge(Roleplay, Packages.ReadTranslations(Sample));
+        }
+
+        private static string Snapshot(params string[] enRuName)
+        {
+            return "@rpnpcd|" + string.Join("|", enRuName.Select(value => Convert.ToBase64String(Encoding.UTF8.GetBytes(value))));
+        }
+
         [Fact]
         public void LoadRefusesAWrongHeaderThenStopsAtThePinnedLoaderHash()
         {
-            Adapter adapter = new Adapter(typeof(Adapter).Assembly);
-            Package package = new Package { SchemaVersion = 1, Game = "valheim", Adapter = Adapter.AdapterId, Language = "German" };
+            Adapter adapter = new Adapter(Roleplay);
+            Package package = new Package { SchemaVersion = 1, Game = "valheim", Adapter = Adapter.AdapterId, Language = "German", FilePath = Sample };
             Assert.Throws<InvalidDataException>(() => adapter.Load(package, ignored => { }, ignored => { }));
             package.Language = "Hungarian";
             Assert.Equal("Unsupported DLL hash: LandeRen.dll", Assert.Throws<InvalidOperationException>(() => adapter.Load(package, ignored => { }, ignored => { })).Message);
+        }
+
+        [Fact]
+        public void VerifyRefusesAnAssemblyWithoutTheContract()
+        {
+            Compatibility.Verify(Roleplay);
+            Exception error = Assert.Throws<InvalidOperationException>(() => Compatibility.Verify(typeof(Adapter).Assembly));
+            Assert.StartsWith("RoleplayNPCs translation contract incompatible", error.Message);
+        }
+
+        [Fact]
+        public void TranslateGivesHungarianForEachKindOfLineOnlyWhenHungarianIsSelected()
+        {
+            TranslationBridge bridge = Bridge();
+            Assert.Equal("Jó napot.", bridge.Translate("Good day.", "Hungarian", "Good day."));
+            string welcome = "@rpnpcg|1|?|" + Snapshot("Welcome, {name}! I am your {speaker:host|hostess|host}.", "Добро пожаловать, {name}! Я {speaker:ваш хозяин|ваша хозяйка|ваш хозяин}.", "Ásta");
+            Assert.Equal("Isten hozott, Ásta! Én vagyok a háziasszonyod.", bridge.Translate(welcome, "Hungarian", "x"));
+            Assert.Equal("Bjorn csatlakozott a településhez.", bridge.Translate("@rpnpc|arrival|Bjorn", "Hungarian", "x"));
+            Assert.Equal("Good day.", bridge.Translate("Good day.", "English", "Good day."));
+            Assert.Equal("Hello?", bridge.Translate("Hello?", "Hungarian", "Hello?"));
+            Assert.Equal("x", bridge.Translate("@rpnpc|unknown|Bjorn", "Hungarian", "x"));
+        }
+
+        [Fact]
+        public void CatalogSkipsChangedRowsTakesChosenKeysDropsConflictsAndAddsExtraSnapshots()
+        {
+            CatalogTranslationIndex index = Bridge().Index;
+            Assert.Equal(6, index.MappedRows);
+            Assert.Equal(2, index.SkippedRows);
+            Assert.False(index.Snapshot("Safe travels, friend.", "Счастливого пути, друг.", out string hu));
+            Assert.True(index.Snapshot("Yes.", "Да.", out hu));
+            Assert.Equal("Igen.", hu);
+            Assert.False(index.Snapshot("Thanks.", "Спасибо.", out hu));
+            Assert.True(index.Snapshot("The hearth is warm.", "Очаг тёплый.", out hu));
+            Assert.Equal("A tűzhely meleg.", hu);
+        }
+
+        [Fact]
+        public void BridgeRefusesPlaceholderMismatchAndMarkup()
+        {
+            Exception mismatch = Assert.Throws<InvalidDataException>(() => new TranslationBridge(Roleplay, new Dictionary<string, string> { { "rpnpc_welcome", "Isten hozott, {name}!" } }));
+            Assert.StartsWith("Placeholder mismatch", mismatch.Message);
+            Exception markup = Assert.Throws<InvalidDataException>(() => new TranslationBridge(Roleplay, new Dictionary<string, string> { { "Good day.", "<b>Jó napot.</b>" } }));
+            Assert.StartsWith("Invalid translation value", markup.Message);
         }
     }
 }
