@@ -4,8 +4,12 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using HarmonyLib;
 using LandeRen.Core;
 using RoleplayNPCs;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 // Harmony patches and the adapter's static fields are process-wide.
@@ -81,6 +85,67 @@ namespace LandeRen.RoleplayNPCsAdapter.Tests
             Assert.StartsWith("Placeholder mismatch", mismatch.Message);
             Exception markup = Assert.Throws<InvalidDataException>(() => new TranslationBridge(Roleplay, new Dictionary<string, string> { { "Good day.", "<b>Jó napot.</b>" } }));
             Assert.StartsWith("Invalid translation value", markup.Message);
+        }
+    
+        private static Button Button(string label)
+        {
+            Button button = new GameObject().AddComponent<Button>();
+            new GameObject(button.gameObject).AddComponent<TMP_Text>().text = label;
+            return button;
+        }
+
+        private static Container Container(string name)
+        {
+            Container container = new GameObject().AddComponent<Container>();
+            container.m_name = name;
+            return container;
+        }
+
+        private static string[] Shown(InventoryGui gui, Container container)
+        {
+            gui.m_currentContainer = container;
+            gui.UpdateContainer(null);
+            return new[] { gui.m_containerName, gui.m_takeAllButton.GetComponentInChildren(typeof(TMP_Text), true), gui.m_stackAllButton.GetComponentInChildren(typeof(TMP_Text), true) }.Select(label => ((TMP_Text)label).text).ToArray();
+        }
+
+        [Fact]
+        public void UiRoutesShowHungarianUntilStopPutsTheEnglishBack()
+        {
+            Localization.instance.SetLanguage("Hungarian");
+            List<string> warnings = new List<string>();
+            Harmony harmony = new Harmony("tests.ui");
+            try
+            {
+                RoleplayUiPatches.Install(harmony, Roleplay, Bridge(), warnings.Add);
+                Assert.Equal("Lakók", NpcResidentLogbook.Text("Residents", "Жители"));
+                Assert.Equal("Bezárás", NpcResidentLogbook.Text("Close", "Закрыть"));
+                Assert.Equal("Előadás", NpcInteractionMenu.ShortLabel(2));
+                NpcWardrobeRpc.ShowMessage("Outfit saved.");
+                Assert.Equal("Öltözet elmentve.", MessageHud.instance.LastMessage);
+                Assert.Equal("Ihlet", Localization.instance.Localize("$rpnpc_inspiration"));
+                Assert.Equal("Települési oklevél", Localization.instance.Localize("$rpnpc_scroll_name"));
+                InventoryGui gui = new GameObject().AddComponent<InventoryGui>();
+                gui.m_containerName = new GameObject().AddComponent<TMP_Text>();
+                gui.m_takeAllButton = Button("Take all");
+                gui.m_stackAllButton = Button("Stack");
+                Container wardrobe = Container("NPC wardrobe");
+                wardrobe.gameObject.AddComponent<NpcWardrobe>();
+                Assert.Equal(new[] { "NPC ruhatár", "Mindet kivesz", "Halmozás" }, Shown(gui, wardrobe));
+                Assert.Equal(new[] { "Chest", "Take all", "Stack" }, Shown(gui, Container("Chest")));
+                Assert.Equal(new[] { "NPC ruhatár", "Mindet kivesz", "Halmozás" }, Shown(gui, wardrobe));
+                Assert.Empty(warnings);
+
+                new Adapter(Roleplay).Stop();
+                Assert.Equal(new[] { "Take all", "Stack" }, Shown(gui, Container("Chest")).Skip(1));
+                Assert.Equal("Inspiration", Localization.instance.Localize("$rpnpc_inspiration"));
+                Assert.Equal("Settlement Charter", Localization.instance.Localize("$rpnpc_scroll_name"));
+                Assert.Equal("Close", NpcResidentLogbook.Text("Close", "Закрыть"));
+            }
+            finally
+            {
+                harmony.UnpatchAll(harmony.Id);
+                Localization.instance.SetLanguage("English");
+            }
         }
     }
 }

@@ -7,6 +7,7 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using BepInEx;
+using UnityEngine;
 
 namespace RoleplayNPCs
 {
@@ -120,5 +121,53 @@ namespace RoleplayNPCs
             if (!NpcDialogue.EnglishEvents.TryGetValue(parts[0], out string en) || !NpcDialogue.RussianEvents.TryGetValue(parts[0], out string ru)) return "";
             return "@rpnpcd|" + string.Join("|", new[] { en, ru, parts.Length > 1 ? parts[1] : "" }.Select(value => Convert.ToBase64String(Encoding.UTF8.GetBytes(value))));
         }
+    }
+
+    public static class NpcResidentLogbook
+    {
+        public static string Text(string en, string ru)
+        {
+            return Localization.instance.GetSelectedLanguage() == "Russian" ? ru : en;
+        }
+    }
+
+    public static class NpcInteractionMenu
+    {
+        private static readonly string[] Labels = { "Talk", "Follow", "Perform" };
+
+        public static string ShortLabel(int action)
+        {
+            return Labels[action];
+        }
+    }
+
+    public static class NpcWardrobeRpc
+    {
+        public static void ShowMessage(string message)
+        {
+            MessageHud.instance.ShowMessage(message);
+        }
+    }
+
+    public static class NpcSkaldLocalization
+    {
+        public static void Register(Localization localization)
+        {
+            localization.AddWord("rpnpc_inspiration", "Inspiration");
+            localization.AddWord("rpnpc_inspiration_tooltip", "A Skald's performance improves skill learning for 20 minutes. Its strength depends on the Skald's mood when the performance begins.");
+        }
+    }
+
+    public static class NpcSummoningScroll
+    {
+        public static void Localize(Localization localization)
+        {
+            localization.AddWord("rpnpc_scroll_name", "Settlement Charter");
+            localization.AddWord("rpnpc_scroll_description", "A reusable scroll for summoning residents and keeping their logbook. Use from inventory or hotbar. Server administrators only.");
+        }
+    }
+
+    public class NpcWardrobe : MonoBehaviour
+    {
     }
 }
