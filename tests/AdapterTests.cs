@@ -4,8 +4,11 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using BepInEx;
+using BepInEx.Bootstrap;
 using HarmonyLib;
 using LandeRen.Core;
+using LandeRen.TranslationLoader;
 using RoleplayNPCs;
 using TMPro;
 using UnityEngine;
@@ -31,6 +34,38 @@ namespace LandeRen.RoleplayNPCsAdapter.Tests
         private static string Snapshot(params string[] enRuName)
         {
             return "@rpnpcd|" + string.Join("|", enRuName.Select(value => Convert.ToBase64String(Encoding.UTF8.GetBytes(value))));
+        }
+
+        // As the mod loader does: the plug-in on a game object (Awake runs), entered under its guid.
+        private static T Start<T>() where T : BaseUnityPlugin, new()
+        {
+            T plugin = new GameObject().AddComponent<T>();
+            Chainloader.PluginInfos[typeof(T).GetCustomAttribute<BepInPlugin>().GUID] = new PluginInfo { Instance = plugin };
+            return plugin;
+        }
+
+        [Fact]
+        public void AwakeRegistersTheAdapterWithTheLoaderOrLogsWhyItIsDisabled()
+        {
+            StringWriter log = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(log);
+            try
+            {
+                Chainloader.PluginInfos.Clear();
+                Start<LandeRenPlugin>();
+                Start<Plugin>();
+                Assert.Contains("RoleplayNPCsAdapter disabled: ", log.ToString());
+                Start<RoleplayNPCsPlugin>();
+                Start<Plugin>();
+                Assert.Contains("registered; waiting for Loader package dispatch.", log.ToString());
+                LandeRenPlugin.Adapters.Dispatch(Sample);
+                Assert.Contains("hungarian.json: Unsupported DLL hash: LandeRen.dll", log.ToString());
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
         }
 
         [Fact]
