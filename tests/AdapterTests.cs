@@ -72,7 +72,7 @@ namespace LandeRen.RoleplayNPCsAdapter.Tests
         public void LoadRefusesAWrongHeaderThenStopsAtThePinnedLoaderHash()
         {
             Adapter adapter = new Adapter(Roleplay);
-            Package package = new Package { SchemaVersion = 1, Game = "valheim", Adapter = Adapter.AdapterId, Language = "German", FilePath = Sample };
+            Package package = new Package { SchemaVersion = 1, Game = "valheim", Adapter = Adapter.AdapterId, Language = "German" };
             Assert.Throws<InvalidDataException>(() => adapter.Load(package, ignored => { }, ignored => { }));
             package.Language = "Hungarian";
             Assert.Equal("Unsupported DLL hash: LandeRen.dll", Assert.Throws<InvalidOperationException>(() => adapter.Load(package, ignored => { }, ignored => { })).Message);

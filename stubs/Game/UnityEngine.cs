@@ -40,14 +40,13 @@ namespace UnityEngine
         {
             if (target == null) return;
             target.destroyed = true;
-            if (target is GameObject owner) foreach (Component part in owner.components) Destroy(part);
-            else if (target is MonoBehaviour behaviour) behaviour.Send("OnDestroy");
+            if (target is MonoBehaviour behaviour) behaviour.Send("OnDestroy");
         }
     }
 
     public sealed class GameObject : Object
     {
-        internal readonly List<Component> components = new List<Component>();
+        private readonly List<Component> components = new List<Component>();
         private readonly List<GameObject> children = new List<GameObject>();
 
         public GameObject(GameObject parent = null)
