@@ -84,15 +84,22 @@ namespace RoleplayNPCs
 
     public static class NpcDialogue
     {
-        internal static readonly Dictionary<string, string> EnglishEvents = Events("en");
-        internal static readonly Dictionary<string, string> RussianEvents = Events("ru");
+        internal static readonly Dictionary<string, string> EnglishEvents = new Dictionary<string, string>();
+        internal static readonly Dictionary<string, string> RussianEvents = new Dictionary<string, string>();
 
-        private static Dictionary<string, string> Events(string language)
+        // The event rows of the default lines, keyed "@rpnpc|<id>", fill both tables in one read.
+        static NpcDialogue()
         {
             using (Stream stream = typeof(NpcDialogue).Assembly.GetManifestResourceStream("RoleplayNPCs.DialogueDefaults.json"))
             using (JsonDocument defaults = JsonDocument.Parse(stream))
             {
-                return defaults.RootElement.GetProperty("lines").EnumerateArray().Where(line => line.GetProperty("key").GetString().StartsWith("@rpnpc|", StringComparison.Ordinal)).ToDictionary(line => line.GetProperty("key").GetString().Substring(7), line => line.GetProperty(language).GetString());
+                foreach (JsonElement line in defaults.RootElement.GetProperty("lines").EnumerateArray())
+                {
+                    string key = line.GetProperty("key").GetString();
+                    if (!key.StartsWith("@rpnpc|", StringComparison.Ordinal)) continue;
+                    EnglishEvents[key.Substring(7)] = line.GetProperty("en").GetString();
+                    RussianEvents[key.Substring(7)] = line.GetProperty("ru").GetString();
+                }
             }
         }
 
