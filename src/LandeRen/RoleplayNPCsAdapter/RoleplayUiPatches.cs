@@ -27,8 +27,8 @@ namespace LandeRen.RoleplayNPCsAdapter
         {
             get
             {
-                Localization guiLanguage = Localization.instance;
-                return guiLanguage == null ? null : guiLanguage.GetSelectedLanguage();
+                Localization localization = Localization.instance;
+                return localization == null ? null : localization.GetSelectedLanguage();
             }
         }
 
@@ -167,11 +167,11 @@ namespace LandeRen.RoleplayNPCsAdapter
 
         private static void SetButton(object gui, string field, string key)
         {
-            FieldInfo owner = AccessTools.Field(gui.GetType(), field);
-            Component app = owner == null ? null : owner.GetValue(gui) as Component;
+            FieldInfo buttonField = AccessTools.Field(gui.GetType(), field);
+            Component button = buttonField == null ? null : buttonField.GetValue(gui) as Component;
             Type label = AccessTools.TypeByName("TMPro.TMP_Text");
-            if (app == null || label == null) return;
-            Component widget = app.GetComponentInChildren(label, true);
+            if (button == null || label == null) return;
+            Component widget = button.GetComponentInChildren(label, true);
             if (widget == null) return;
             PropertyInfo text = widget.GetType().GetProperty("text");
             string existing = (string)text.GetValue(widget, null);
@@ -201,13 +201,13 @@ namespace LandeRen.RoleplayNPCsAdapter
         /// Keys come in pairs: the game key, then the English text used to look up the translation
         /// and returned as the fallback.
         /// </summary>
-        private static void Words(Localization language, string route, params string[] keys)
+        private static void Words(Localization localization, string route, params string[] keys)
         {
-            if (bridge == null || language == null || language.GetSelectedLanguage() != "Hungarian") return;
+            if (bridge == null || localization == null || localization.GetSelectedLanguage() != "Hungarian") return;
             Guard(route, delegate
             {
                 MethodInfo add = AccessTools.Method(typeof(Localization), "AddWord", new[] { typeof(string), typeof(string) });
-                for (int at = 0; at < keys.Length; at += 2) add.Invoke(language, new object[] { keys[at], bridge.Translate(keys[at + 1], "Hungarian", keys[at + 1]) });
+                for (int at = 0; at < keys.Length; at += 2) add.Invoke(localization, new object[] { keys[at], bridge.Translate(keys[at + 1], "Hungarian", keys[at + 1]) });
             });
         }
 
