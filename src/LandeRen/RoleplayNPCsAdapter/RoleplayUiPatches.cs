@@ -82,11 +82,11 @@ namespace LandeRen.RoleplayNPCsAdapter
             // translated when both arguments match a catalog entry.
             foreach (JToken line in CatalogTranslationIndex.Read(typeof(RoleplayUiPatches).Assembly, "LandeRen.ui-pairs.json")["lines"]) textPairs.Add(CatalogTranslationIndex.Pair((string)line["en"], (string)line["ru"]));
             foreach (JToken key in CatalogTranslationIndex.Read(typeof(RoleplayUiPatches).Assembly, "LandeRen.wardrobe-messages.json")["keys"]) wardrobeMessages.Add((string)key);
-            Patch(harmony, assembly, "RoleplayNPCs.NpcResidentLogbook", "Text", "TextPostfix", false, typeof(string), typeof(string), typeof(string));
-            Patch(harmony, assembly, "RoleplayNPCs.NpcInteractionMenu", "ShortLabel", "LabelPostfix", false, typeof(string), typeof(int));
-            Patch(harmony, assembly, "RoleplayNPCs.NpcWardrobeRpc", "ShowMessage", "MessagePrefix", true, typeof(void), typeof(string));
-            Patch(harmony, assembly, "RoleplayNPCs.NpcSkaldLocalization", "Register", "SkaldPostfix", false, typeof(void), typeof(Localization));
-            Patch(harmony, assembly, "RoleplayNPCs.NpcSummoningScroll", "Localize", "ScrollPostfix", false, typeof(void), typeof(Localization));
+            Patch(harmony, assembly, "RoleplayNPCs.NpcResidentLogbook", "Text", nameof(TextPostfix), false, typeof(string), typeof(string), typeof(string));
+            Patch(harmony, assembly, "RoleplayNPCs.NpcInteractionMenu", "ShortLabel", nameof(LabelPostfix), false, typeof(string), typeof(int));
+            Patch(harmony, assembly, "RoleplayNPCs.NpcWardrobeRpc", "ShowMessage", nameof(MessagePrefix), true, typeof(void), typeof(string));
+            Patch(harmony, assembly, "RoleplayNPCs.NpcSkaldLocalization", "Register", nameof(SkaldPostfix), false, typeof(void), typeof(Localization));
+            Patch(harmony, assembly, "RoleplayNPCs.NpcSummoningScroll", "Localize", nameof(ScrollPostfix), false, typeof(void), typeof(Localization));
             Guard("wardrobe-header-install", delegate
             {
                 wardrobe = assembly.GetType("RoleplayNPCs.NpcWardrobe", true);
@@ -97,7 +97,7 @@ namespace LandeRen.RoleplayNPCsAdapter
                 title = AccessTools.Field(gui, "m_containerName");
                 MethodInfo update = AccessTools.Method(gui, "UpdateContainer", new[] { player });
                 if (current == null || title == null || update == null || update.ReturnType != typeof(void) || !typeof(Component).IsAssignableFrom(current.FieldType) || title.FieldType.GetProperty("text") == null || title.FieldType.GetProperty("text").PropertyType != typeof(string)) throw new MissingMemberException("Container presentation contract changed.");
-                harmony.Patch(update, null, new HarmonyMethod(typeof(RoleplayUiPatches).GetMethod("ContainerPostfix", BindingFlags.Static | BindingFlags.NonPublic)));
+                harmony.Patch(update, null, new HarmonyMethod(typeof(RoleplayUiPatches).GetMethod(nameof(ContainerPostfix), BindingFlags.Static | BindingFlags.NonPublic)));
             });
             Guard("initial-words", delegate
             {
