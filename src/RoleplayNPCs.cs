@@ -102,10 +102,10 @@ public sealed class TranslationBridge{
   if(Regex.Replace(text,"\\{[^{}]*\\}","").IndexOfAny(new[]{'{','}'})>=0)throw new InvalidDataException("Unbalanced placeholder braces.");t.Sort(StringComparer.Ordinal);return string.Join(",",t);}
  public static MethodInfo Method(Assembly assembly,string type,string name,params Type[] args){return assembly.GetType(type,true).GetMethod(name,BindingFlags.NonPublic|BindingFlags.Public|BindingFlags.Static,null,args,null)??throw new MissingMethodException(type,name);}
  public string Translate(string input,string language,string original){if(language!="Hungarian"||input==null)return original;
-  object[] c={input,-1,-1};unpack.Invoke(null,c);string body=(string)c[0];object[] snap={body,null,null,null};bool snapshotLike=(bool)snapshot.Invoke(null,snap);string value;string nameOverride=null;
+  object[] unpacked={input,-1,-1};unpack.Invoke(null,unpacked);string body=(string)unpacked[0];object[] snap={body,null,null,null};bool snapshotLike=(bool)snapshot.Invoke(null,snap);string value;string nameOverride=null;
   if(snapshotLike){if(!Index.Snapshot((string)snap[1],(string)snap[2],out value))return original;nameOverride=(string)snap[3];}
   else if(body.StartsWith("@rpnpc|",StringComparison.Ordinal)){if(!events.Try(body,out value,out nameOverride))return original;}
   else if(!translations.TryGetValue(body,out value))return original;
-  value=(string)resolve.Invoke(null,new object[]{value,c[1],c[2]});
-  if(nameOverride!=null){string safe=(nameOverride??"").Replace("|","").Replace("<","").Replace(">","").Replace("\n"," ").Replace("\r"," ");if(safe.Length>40)safe=safe.Substring(0,40);value=value.Replace("{name}",safe);}
+  value=(string)resolve.Invoke(null,new object[]{value,unpacked[1],unpacked[2]});
+  if(nameOverride!=null){string safe=nameOverride.Replace("|","").Replace("<","").Replace(">","").Replace("\n"," ").Replace("\r"," ");if(safe.Length>40)safe=safe.Substring(0,40);value=value.Replace("{name}",safe);}
   if(value.Length>512)return original;return value;}}}
