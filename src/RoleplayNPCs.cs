@@ -77,13 +77,13 @@ public sealed class Adapter:ITranslationAdapter{
   info("RoleplayNPCsAdapter 0.0.3: translation contract verified for RoleplayNPCs "+assembly.GetName().Version+"; full-mod hash is not required.");
   MethodInfo target=TranslationBridge.Method(assembly,"RoleplayNPCs.NpcDialogue","Localize",typeof(string));
   if(target.ReturnType!=typeof(string))throw new MissingMethodException("Unexpected Localize return type.");
-  Harmony patcher=new Harmony("landeren.roleplaynpcs.adapter");
+  Harmony patcher=new Harmony(Plugin.Guid);
   try{bridge=loaded;warn=warning;faulted=false;HarmonyMethod post=new HarmonyMethod(typeof(Adapter).GetMethod(nameof(Postfix),BindingFlags.NonPublic|BindingFlags.Static));
    patcher.Patch(target,postfix:post);RoleplayUiPatches.Install(patcher,assembly,loaded,warning);harmony=patcher;info("RoleplayNPCsAdapter 0.0.3: ACTIVE via Loader; "+values.Count+" Hungarian entries; Localize postfix installed.");}
   catch{UnpatchOwned(patcher);bridge=null;RoleplayUiPatches.Clear();throw;}
  }
  public void Stop(){UnpatchOwned(harmony);RoleplayUiPatches.Clear();harmony=null;bridge=null;}
- static void UnpatchOwned(Harmony patcher){if(patcher==null)return;foreach(MethodBase method in patcher.GetPatchedMethods().ToArray()){try{patcher.Unpatch(method,HarmonyPatchType.All,"landeren.roleplaynpcs.adapter");}catch(Exception ex){warn?.Invoke("RoleplayNPCsAdapter unpatch failed: "+method.Name+": "+ex.GetType().Name);}}}
+ static void UnpatchOwned(Harmony patcher){if(patcher==null)return;foreach(MethodBase method in patcher.GetPatchedMethods().ToArray()){try{patcher.Unpatch(method,HarmonyPatchType.All,Plugin.Guid);}catch(Exception ex){warn?.Invoke("RoleplayNPCsAdapter unpatch failed: "+method.Name+": "+ex.GetType().Name);}}}
  static TranslationBridge bridge;static Action<string> warn;static bool faulted;
  static void Postfix(string __0,ref string __result){if(bridge==null||faulted)return;try{
   string language=Localization.instance==null?null:Localization.instance.GetSelectedLanguage();__result=bridge.Translate(__0,language,__result);
